@@ -1,0 +1,66 @@
+// The plugin as the host loads it, once per test process (its state lives in statics, as in the
+// game): each test types commands as a user would and reads what the game printed.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public abstract class PluginTest : IDisposable
+{
+    public const string Guid = "bradatro.valheim.controllerchords";
+    private static readonly StringWriter Output = new StringWriter();
+    private readonly List<(ConfigEntryBase, object)> changed = new List<(ConfigEntryBase, object)>();
+
+    static PluginTest()
+    {
+        Folder = Path.Combine(Path.GetTempPath(), "controllerchords-tests-" + Environment.ProcessId);
+        Directory.CreateDirectory(Folder);
+        System.Console.SetOut(Output);
+        Game.Start(Folder);
+        Game.Execute("frames 2");
+    }
+
+    public static string Folder { get; }
+
+    /// <summary>Runs the commands, one a line, and returns what the game printed meanwhile.</summary>
+    protected static string Run(params string[] lines)
+    {
+        Output.GetStringBuilder().Clear();
+        foreach (string line in lines)
+        {
+            Game.Execute(line);
+        }
+        return Output.ToString();
+    }
+
+    protected static ConfigEntryBase Entry(string section, string key, string guid = Guid)
+    {
+        return Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
+    }
+
+    /// <summary>Sets a setting for this test; it is put back afterwards.</summary>
+    protected void Set(string section, string key, object value, string guid = Guid)
+    {
+        ConfigEntryBase entry = Entry(section, key, guid);
+        changed.Add((entry, entry.BoxedValue));
+        entry.BoxedValue = value;
+    }
+
+    protected static bool Held(KeyCode key) => Input.GetKey(key);
+
+    public void Dispose()
+    {
+        Run("release", "stick left 0 0", "stick right 0 0", "frames 2");
+        for (int i = changed.Count - 1; i >= 0; i--)
+        {
+            changed[i].Item1.BoxedValue = changed[i].Item2;
+        }
+        Run("frames 700");
+    }
+}
