@@ -54,13 +54,40 @@ public abstract class PluginTest : IDisposable
 
     protected static bool Held(KeyCode key) => Input.GetKey(key);
 
+    protected static ConfigurationManager ConfigManager => (ConfigurationManager)Chainloader.PluginInfos["com.bepis.bepinex.configurationmanager"].Instance;
+
+    /// <summary>Whether the last frame drew this text.</summary>
+    protected static bool OnScreen(string text) => PlayerLoop.Screen.Any(t => t.Text.Contains(text));
+
     public void Dispose()
     {
-        Run("release", "stick left 0 0", "stick right 0 0", "frames 2");
+        Plugin.Call("Recorder", "Cancel");
+        Plugin.Call("OnScreenKeyboard", "CloseQuiet");
+        Plugin.Call("ComboEditor", "Close");
+        ConfigManager.DisplayingWindow = false;
+        Run("release", "stick left 0 0", "stick right 0 0", "pad on", "focus on", "world on", "frames 2");
         for (int i = changed.Count - 1; i >= 0; i--)
         {
             changed[i].Item1.BoxedValue = changed[i].Item2;
         }
-        Run("frames 700");
+        Run("frames 200");
+    }
+}
+
+/// <summary>Reads and resets the plugin's own state, which lives in internal statics.</summary>
+public static class Plugin
+{
+    private static readonly System.Reflection.Assembly Assembly = Chainloader.PluginInfos[PluginTest.Guid].Instance.GetType().Assembly;
+
+    public static object Get(string type, string member)
+    {
+        var t = Assembly.GetType("ControllerChords." + type);
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        return (object)t.GetField(member, flags)?.GetValue(null) ?? t.GetProperty(member, flags).GetValue(null);
+    }
+
+    public static void Call(string type, string method)
+    {
+        Assembly.GetType("ControllerChords." + type).GetMethod(method, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
     }
 }
