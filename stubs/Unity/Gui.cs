@@ -153,12 +153,18 @@ namespace UnityEngine
             return new Rect(rect.x * matrix.m00 + matrix.m03, rect.y * matrix.m11 + matrix.m13, rect.width * matrix.m00, rect.height * matrix.m11);
         }
 
-        private static void Record(Rect position, string text)
+        /// <summary>Keeps a text drawn in a Repaint, with the screen rect its letters take in the given one.</summary>
+        private static void Record(Rect position, string text, GUIStyle style)
         {
-            if (Drawn != null && Event.current != null && Event.current.type == EventType.Repaint && !string.IsNullOrEmpty(text))
+            if (Drawn == null || Event.current == null || Event.current.type != EventType.Repaint || string.IsNullOrEmpty(text))
             {
-                Drawn.Add(new DrawnText { Text = text, Rect = ToScreen(position) });
+                return;
             }
+            Vector2 size = (style ?? skin.label).CalcSize(new GUIContent(text));
+            int column = (int)(style ?? skin.label).alignment % 3;
+            float width = Math.Min(size.x, Math.Max(position.width, 1f));
+            float left = column == 0 ? position.x : column == 1 ? position.x + (position.width - width) / 2 : position.xMax - width;
+            Drawn.Add(new DrawnText { Text = text, Rect = ToScreen(new Rect(left, position.y, width, position.height)) });
         }
 
         private static bool LeftDownIn(Rect position)
@@ -169,12 +175,12 @@ namespace UnityEngine
 
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
-            Record(position, content != null ? content.text : null);
+            Record(position, content != null ? content.text : null, style);
         }
 
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
-            Record(position, content != null ? content.text : null);
+            Record(position, content != null ? content.text : null, style);
             if (!LeftDownIn(position))
             {
                 return false;
@@ -228,7 +234,7 @@ namespace UnityEngine
                 changed = true;
                 e.Use();
             }
-            Record(position, secureText != null ? new string(maskChar, (content.text ?? string.Empty).Length) : "[" + content.text + "]");
+            Record(position, secureText != null ? new string(maskChar, (content.text ?? string.Empty).Length) : "[" + content.text + "]", style);
         }
     }
 
