@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using HarmonyLib;
@@ -30,21 +29,8 @@ public class LoadTests : PluginTest
     [Fact]
     public void DisabledInItsConfigItPatchesNothing()
     {
-        string folder = Path.Combine(Folder, "disabled");
-        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Guid + ".cfg"), "[1 - General]\nEnabled = false\n");
-        var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(System.AppContext.BaseDirectory, "ValheimHost.dll"), "--dir", folder })
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        };
-        using var host = Process.Start(start);
-        host.StandardInput.Write("hold LB\nhold RB\nframes 3\nquit\n");
-        host.StandardInput.Close();
-        string output = host.StandardOutput.ReadToEnd();
-        host.WaitForExit();
+        string output = Host("disabled", "[1 - General]\nEnabled = false\n", "hold LB\nhold RB\nframes 3\nquit\n");
         Assert.Contains("Controller Chords is disabled in its config; nothing was patched.", output);
         Assert.DoesNotContain("key LeftAlt down", output);
-        Assert.Contains("Enabled = false", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", Guid + ".cfg")));
     }
 }

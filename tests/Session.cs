@@ -54,6 +54,40 @@ public abstract class PluginTest : IDisposable
 
     protected static bool Held(KeyCode key) => Input.GetKey(key);
 
+    /// <summary>Clicks the mouse on the middle of a text the last frame drew (the nth such, from the top).</summary>
+    protected static string Click(string text, int nth = 0)
+    {
+        Rect r = PlayerLoop.Screen.Where(t => t.Text == text).ElementAt(nth).Rect;
+        return Run($"mouse {r.x + r.width / 2} {r.y + r.height / 2}", "click", "frames 1");
+    }
+
+    /// <summary>Clicks a text (such as a button) on the same line as another.</summary>
+    protected static string Click(string text, string onLineOf)
+    {
+        float y = PlayerLoop.Screen.First(t => t.Text == onLineOf).Rect.y;
+        Rect r = PlayerLoop.Screen.First(t => t.Text == text && Math.Abs(t.Rect.y - y) < 4).Rect;
+        return Run($"mouse {r.x + r.width / 2} {r.y + r.height / 2}", "click", "frames 1");
+    }
+
+    /// <summary>Starts the host in its own process on another game folder, types the input, returns what it printed.</summary>
+    protected static string Host(string folder, string cfg, string input, params string[] options)
+    {
+        folder = Path.Combine(Folder, folder);
+        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
+        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Guid + ".cfg"), cfg);
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "ValheimHost.dll"), "--dir", folder }.Concat(options))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        };
+        using var host = System.Diagnostics.Process.Start(start);
+        host.StandardInput.Write(input);
+        host.StandardInput.Close();
+        string output = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
+        return output;
+    }
+
     protected static ConfigurationManager ConfigManager => (ConfigurationManager)Chainloader.PluginInfos["com.bepis.bepinex.configurationmanager"].Instance;
 
     /// <summary>Whether the last frame drew this text.</summary>
