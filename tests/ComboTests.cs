@@ -100,6 +100,21 @@ public class ComboTests : PluginTest
     }
 
     [Fact]
+    public void TheGuardFollowsAGameActionThatIsBoundAgain()
+    {
+        Assert.Contains("button Inventory", Run("hold LB", "hold Y", "release", "frames 2"));
+        ZInput.instance.Rebind("Inventory", "rightShoulder");
+        try
+        {
+            Assert.DoesNotContain("button Inventory", Run("hold LB", "hold RB", "frames 2"));
+        }
+        finally
+        {
+            ZInput.instance.Rebind("Inventory", "buttonNorth");
+        }
+    }
+
+    [Fact]
     public void WithTheGuardOffTheGameSeesBoth()
     {
         Set("2 - Combos", "Hide combo buttons from the game", false);
