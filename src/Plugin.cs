@@ -256,7 +256,7 @@ namespace ControllerChords
                     }
                 }
 
-                if (!Recorder.Active && !OnScreenKeyboard.IsOpen && !ComboEditor.IsOpen)
+                if (!interactiveModeBusy && !Recorder.Active && !OnScreenKeyboard.IsOpen && !ComboEditor.IsOpen)
                 {
                     TextFocusWatcher.Update(PadPreferred);
                     if (!OnScreenKeyboard.IsOpen)

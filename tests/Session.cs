@@ -93,12 +93,43 @@ public abstract class PluginTest : IDisposable
     /// <summary>Whether the last frame drew this text.</summary>
     protected static bool OnScreen(string text) => PlayerLoop.Screen.Any(t => t.Text.Contains(text));
 
+    /// <summary>Whether the last frame drew exactly this text.</summary>
+    protected static bool Drawn(string text) => PlayerLoop.Screen.Any(t => t.Text == text);
+
+    /// <summary>The screen point at the middle of a drawn text, on the same row as another if given.</summary>
+    protected static (int X, int Y) Point(string text, string row = null)
+    {
+        float? y = row == null ? null : PlayerLoop.Screen.First(t => t.Text == row).Rect.y;
+        Rect r = PlayerLoop.Screen.First(t => t.Text == text && (y == null || Math.Abs(t.Rect.y - y.Value) < 1f)).Rect;
+        return ((int)Math.Round(r.x + r.width / 2), (int)Math.Round(r.y + r.height / 2));
+    }
+
+    /// <summary>The command that moves the mouse onto a drawn text.</summary>
+    protected static string MouseTo(string text, string row = null)
+    {
+        var (x, y) = Point(text, row);
+        return "mouse " + x + " " + y;
+    }
+
+    /// <summary>Presses and lets go of each pad button in turn.</summary>
+    protected static string[] Tap(params string[] buttons) => buttons.SelectMany(b => new[] { "hold " + b, "release" }).ToArray();
+
     public void Dispose()
     {
         Plugin.Call("Recorder", "Cancel");
         Plugin.Call("OnScreenKeyboard", "CloseQuiet");
         Plugin.Call("ComboEditor", "Close");
         ConfigManager.DisplayingWindow = false;
+        Plugin.Set("ControllerCursor", "ManualMode", false);
+        // The text boxes close and empty; the manual cursor stops and the game hides and locks the pointer again.
+        UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(null);
+        TextInput.instance.m_panel.SetActive(false);
+        Minimap.Open = false;
+        Minimap.instance.m_nameInput.gameObject.SetActive(false);
+        Chat.instance.m_input.text = string.Empty;
+        Game.LegacyField.text = string.Empty;
+        Cursor.visible = false;
+        Cursor.lockState = CursorLockMode.Locked;
         Run("release", "stick left 0 0", "stick right 0 0", "pad on", "focus on", "world on", "frames 2");
         for (int i = changed.Count - 1; i >= 0; i--)
         {
@@ -120,8 +151,19 @@ public static class Plugin
         return (object)t.GetField(member, flags)?.GetValue(null) ?? t.GetProperty(member, flags).GetValue(null);
     }
 
-    public static void Call(string type, string method)
+    public static void Set(string type, string field, object value)
     {
-        Assembly.GetType("ControllerChords." + type).GetMethod(method, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+        Assembly.GetType("ControllerChords." + type).GetField(field, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).SetValue(null, value);
+    }
+
+    public static object Call(string type, string method, params object[] args)
+    {
+        return Assembly.GetType("ControllerChords." + type).GetMethod(method, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic).Invoke(null, args);
+    }
+
+    /// <summary>A new instance of one of the plugin's internal types.</summary>
+    public static object New(string type, params object[] args)
+    {
+        return System.Activator.CreateInstance(Assembly.GetType("ControllerChords." + type), args);
     }
 }
