@@ -38,9 +38,6 @@ namespace UnityEngine
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool GetKeyUp(KeyCode key) { return Devices.Up.Contains(key); }
-
-        /// <summary>The characters typed this frame.</summary>
-        public static string inputString { get { return Devices.Typed; } }
     }
 
     public static class Devices
@@ -48,6 +45,7 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
+        /// <summary>The characters typed this frame.</summary>
         internal static string Typed = string.Empty;
         private static readonly HashSet<KeyCode> Physical = new HashSet<KeyCode>();
         private static string pendingTyped = string.Empty;

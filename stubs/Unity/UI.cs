@@ -135,7 +135,7 @@ namespace UnityEngine.UI
         {
             if (isFocused && !readOnly)
             {
-                edit.TypeIn(Input.inputString, characterLimit, characterValidation == CharacterValidation.Integer || characterValidation == CharacterValidation.Decimal,
+                edit.TypeIn(Devices.Typed, characterLimit, characterValidation == CharacterValidation.Integer || characterValidation == CharacterValidation.Decimal,
                     onValidateInput != null ? new Func<string, int, char, char>(onValidateInput.Invoke) : null);
             }
         }
@@ -182,7 +182,7 @@ namespace TMPro
         {
             if (isFocused && !readOnly)
             {
-                edit.TypeIn(Input.inputString, characterLimit,
+                edit.TypeIn(Devices.Typed, characterLimit,
                     characterValidation == CharacterValidation.Digit || characterValidation == CharacterValidation.Integer || characterValidation == CharacterValidation.Decimal,
                     onValidateInput != null ? new Func<string, int, char, char>(onValidateInput.Invoke) : null);
             }
