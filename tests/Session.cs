@@ -64,9 +64,7 @@ public abstract class PluginTest : IDisposable
     /// <summary>Clicks a text (such as a button) on the same line as another.</summary>
     protected static string Click(string text, string onLineOf)
     {
-        float y = PlayerLoop.Screen.First(t => t.Text == onLineOf).Rect.y;
-        Rect r = PlayerLoop.Screen.First(t => t.Text == text && Math.Abs(t.Rect.y - y) < 4).Rect;
-        return Run($"mouse {r.x + r.width / 2} {r.y + r.height / 2}", "click", "frames 1");
+        return Run(MouseTo(text, onLineOf), "click", "frames 1");
     }
 
     /// <summary>Starts the host in its own process on another game folder, types the input, returns what it printed.</summary>

@@ -240,9 +240,7 @@ namespace UnityEngine
 
     public class GUILayoutOption
     {
-        internal readonly bool Expand;
-
-        internal GUILayoutOption(bool expand) { Expand = expand; }
+        internal GUILayoutOption() { }
     }
 
     /// <summary>
@@ -260,7 +258,7 @@ namespace UnityEngine
 
         public static GUILayoutOption ExpandWidth(bool expand)
         {
-            return new GUILayoutOption(expand);
+            return new GUILayoutOption();
         }
 
         public static void BeginArea(Rect screenRect)

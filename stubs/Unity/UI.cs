@@ -73,7 +73,7 @@ namespace UnityEngine.UI
         public string text;
     }
 
-    /// <summary>The editing both kinds of field share: a text, a caret, a limit and a filter.</summary>
+    /// <summary>The editing both kinds of field share: a text, a caret, a limit and the field's own validator.</summary>
     internal sealed class FieldText
     {
         public string Text = string.Empty;
@@ -86,7 +86,7 @@ namespace UnityEngine.UI
             Caret = Mathf.Clamp(Caret, 0, Text.Length);
         }
 
-        public void TypeIn(string typed, int limit, bool digitsOnly, Func<string, int, char, char> validate)
+        public void TypeIn(string typed, int limit, Func<string, int, char, char> validate)
         {
             foreach (char c in typed)
             {
@@ -95,7 +95,7 @@ namespace UnityEngine.UI
                     if (Caret > 0) { Text = Text.Remove(Caret - 1, 1); Caret--; }
                     continue;
                 }
-                char added = validate != null ? validate(Text, Caret, c) : digitsOnly && !char.IsDigit(c) && c != '-' && c != '.' ? '\0' : c;
+                char added = validate != null ? validate(Text, Caret, c) : c;
                 if (char.IsControl(c) || added == '\0' || (limit > 0 && Text.Length >= limit))
                 {
                     continue;
@@ -135,7 +135,7 @@ namespace UnityEngine.UI
         {
             if (isFocused && !readOnly)
             {
-                edit.TypeIn(Devices.Typed, characterLimit, characterValidation == CharacterValidation.Integer || characterValidation == CharacterValidation.Decimal,
+                edit.TypeIn(Devices.Typed, characterLimit,
                     onValidateInput != null ? new Func<string, int, char, char>(onValidateInput.Invoke) : null);
             }
         }
@@ -183,7 +183,6 @@ namespace TMPro
             if (isFocused && !readOnly)
             {
                 edit.TypeIn(Devices.Typed, characterLimit,
-                    characterValidation == CharacterValidation.Digit || characterValidation == CharacterValidation.Integer || characterValidation == CharacterValidation.Decimal,
                     onValidateInput != null ? new Func<string, int, char, char>(onValidateInput.Invoke) : null);
             }
         }
