@@ -784,7 +784,7 @@ internal static class ComboEditor
 
         GUI.BeginGroup(viewport);
         runningY = -listScroll;
-        for (var i = 0; i < Rows.Count; i++)
+        for (var i = 0; i < heights.Length && i < Rows.Count; i++)
         {
             var row = Rows[i];
             var rowHeight = heights[i];

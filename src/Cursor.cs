@@ -113,7 +113,7 @@ namespace ControllerChords
         // If mouse emulation fails, the features that depend on it are switched off.
         static void Send(uint flags, int data)
         {
-            if (!Application.isFocused) return;   // an injected click while tabbed out would land on the desktop
+            if (!Application.isFocused && (flags & (LeftUp | RightUp)) == 0) return;   // an injected click while tabbed out would land on the desktop
             try { mouse_event(flags, 0, 0, data, UIntPtr.Zero); }
             catch (Exception e)
             {

@@ -392,6 +392,7 @@ namespace ControllerChords
             {
                 field.ActivateInputField();
             }
+            TmpTarget.Safe(delegate { field.caretPosition = Mathf.Clamp(caret, 0, text.Length); });
         }
     }
 

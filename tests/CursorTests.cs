@@ -74,8 +74,8 @@ public class CursorTests : PluginTest
         Assert.True(CursorActive);
         Assert.Contains("mouse_event left down", Run("hold A"));
 
-        // Focus goes and comes back with A still held: A was let go of, so letting go of it sends nothing.
-        Run("focus off", "frames 2");
+        // Focus goes and comes back with A still held: A is let go of, so letting go of it sends nothing.
+        Assert.Contains("mouse_event left up", Run("focus off", "frames 2"));
         Assert.DoesNotContain("mouse_event", Run("focus on", "frames 2", "release", "frames 2"));
         string seen = Run(Tap("A"));
         Assert.Contains("mouse_event left down", seen);

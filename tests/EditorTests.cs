@@ -116,6 +116,11 @@ public class EditorTests : PluginTest
         Click("ON");
         Assert.Equal("False", Value("Combo 01", "Enabled"));
 
+        // "+ Add a combo" records into a new row while the list is still being drawn.
+        Assert.DoesNotContain("Drawing failed", Click("+  Add a combo"));
+        Assert.True(OnScreen("Combo 02: press the combo"));
+        Run("wait 0.2", "hold B", "release");
+
         // A shortcut row records a new shortcut; X removes it.
         Click("Open combo editor");
         Run("wait 0.2", "hold RB", "hold X", "release", "frames 2");
