@@ -61,7 +61,7 @@ namespace ControllerChords
 
             if (pressed == 0) return;
 
-            for (int b = 1; b <= 16; b++)
+            for (int b = Pad.FirstButton; b <= Pad.LastButton; b++)
             {
                 PadButton button = (PadButton)b;
                 if ((pressed & Pad.Bit(button)) == 0) continue;

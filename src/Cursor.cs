@@ -72,9 +72,9 @@ namespace ControllerChords
 
             Vector2 move = Pad.LeftStick;
             float magnitude = move.magnitude;
-            if (magnitude > 0.20f)
+            if (magnitude > Pad.StickDeadzone)
             {
-                float normalized = Mathf.Clamp01((magnitude - 0.20f) / 0.80f);
+                float normalized = Mathf.Clamp01((magnitude - Pad.StickDeadzone) / (1f - Pad.StickDeadzone));
                 // Scaled to 1080p and irrespective of refresh rate, so the speed feels the same anywhere.
                 float speed = Settings.CursorSpeed.Value * (Screen.height / 1080f) * (0.10f + 0.90f * normalized * normalized);
                 position += (move / magnitude) * speed * Time.unscaledDeltaTime;
@@ -88,7 +88,7 @@ namespace ControllerChords
             SetButton(ref rightDown, Held(PadButton.X), RightDown, RightUp);
 
             float stick = Pad.RightStick.y;
-            if (Mathf.Abs(stick) > 0.20f) wheelRemainder += stick * Settings.ScrollSpeed.Value * 120f * Time.unscaledDeltaTime;
+            if (Mathf.Abs(stick) > Pad.StickDeadzone) wheelRemainder += stick * Settings.ScrollSpeed.Value * 120f * Time.unscaledDeltaTime;
             int d = Held(PadButton.DPadUp) ? 1 : Held(PadButton.DPadDown) ? 2 : 0;
             if (ScrollRepeat.Fire(d, 0.35f, 0.08f)) wheelRemainder += d == 1 ? 120f : -120f;
 

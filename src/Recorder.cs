@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,7 +10,7 @@ namespace ControllerChords
         public static bool Active;
         public static object Owner;
         private static string prompt;
-        private static System.Action<string> onDone;
+        private static Action<string> onDone;
         private static int stage;
         private static float startTime;
         private const float Timeout = 10f;
@@ -17,7 +18,7 @@ namespace ControllerChords
         private static PadButton snapshotTrigger = PadButton.None;
         private static readonly List<PadButton> PressOrder = new List<PadButton>();
 
-        public static void Start(object owner, string title, System.Action<string> done)
+        public static void Start(object owner, string title, Action<string> done)
         {
             if (Active) Finish(null);
             Active = true; Owner = owner; prompt = title; onDone = done;
@@ -43,7 +44,7 @@ namespace ControllerChords
             if (pressed != 0)
             {
                 PadButton bestTrigger = PadButton.None; int bestRank = -1;
-                for (int k = 1; k <= 16; k++)
+                for (int k = Pad.FirstButton; k <= Pad.LastButton; k++)
                 {
                     PadButton b = (PadButton)k;
                     if ((pressed & Pad.Bit(b)) == 0) continue;
@@ -82,7 +83,7 @@ namespace ControllerChords
             if (cb != null)
             {
                 try { cb(combo); }
-                catch (System.Exception e) { ControllerChordsPlugin.Log.LogWarning("Saving the recorded combo failed: " + e.Message); }
+                catch (Exception e) { ControllerChordsPlugin.Log.LogWarning("Saving the recorded combo failed: " + e.Message); }
             }
         }
 
@@ -98,7 +99,7 @@ namespace ControllerChords
             Ui.Text(new Rect(r.x + 30, r.y + 96, r.width - 60, 28), "Example: hold LB, press Y.  Up to 3 buttons.", 19, Ui.TextDim, TextAnchor.MiddleLeft, false);
             List<PadButton> pressed = new List<PadButton>();
             for (int i = 0; i < PressOrder.Count; i++) if (Pad.IsHeld(PressOrder[i])) pressed.Add(PressOrder[i]);
-            for (int k = 1; k <= 16; k++) { PadButton b = (PadButton)k; if (Pad.IsHeld(b) && !pressed.Contains(b)) pressed.Add(b); }
+            for (int k = Pad.FirstButton; k <= Pad.LastButton; k++) { PadButton b = (PadButton)k; if (Pad.IsHeld(b) && !pressed.Contains(b)) pressed.Add(b); }
             var box = new Rect(r.x + 30, r.y + 140, r.width - 60, 90);
             Ui.Fill(box, new Color(0.02f, 0.02f, 0.02f, 1), 12);
             if (pressed.Count > 0 && stage > 0)
