@@ -834,7 +834,7 @@ internal static class ComboEditor
         legendX = Ui.Legend(legendX, legendY, 32, "Delete", PadButton.X);
         legendX = Ui.Legend(legendX, legendY, 32, "Add combo", PadButton.Y);
         legendX = Ui.Legend(legendX, legendY, 32, "Mode", PadButton.LB, PadButton.RB);
-        _ = Ui.Legend(legendX, legendY, 32, "Column", PadButton.DPadLeft, PadButton.DPadRight);
+        Ui.Legend(legendX, legendY, 32, "Column", PadButton.DPadLeft, PadButton.DPadRight);
         Ui.Legend(right - Ui.LegendWidth(32, "Close", PadButton.B) + 16, legendY, 32, "Close", PadButton.B);
     }
 
@@ -1036,7 +1036,7 @@ internal static class ComboEditor
 
         var legendY = panel.yMax - 62;
         var legendX = Ui.Legend(left + 6, legendY, 32, "Choose", PadButton.A);
-        _ = Ui.Legend(legendX, legendY, 32, "Page", PadButton.LB, PadButton.RB);
+        Ui.Legend(legendX, legendY, 32, "Page", PadButton.LB, PadButton.RB);
         Ui.Legend(right - Ui.LegendWidth(32, "Back", PadButton.B) + 16, legendY, 32, "Back", PadButton.B);
     }
 
@@ -1091,7 +1091,7 @@ internal static class ComboEditor
 
         var legendY = panel.yMax - 62;
         var legendX = Ui.Legend(left + 6, legendY, 32, "Pick", PadButton.A);
-        _ = Ui.Legend(legendX, legendY, 32, "Use modifiers only", PadButton.Start);
+        Ui.Legend(legendX, legendY, 32, "Use modifiers only", PadButton.Start);
         Ui.Legend(right - Ui.LegendWidth(32, "Back", PadButton.B) + 16, legendY, 32, "Back", PadButton.B);
     }
 }

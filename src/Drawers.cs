@@ -14,7 +14,7 @@ namespace ControllerChords
 
         public static void ButtonsDrawer(ConfigEntryBase entry)
         {
-            bool recording = Recorder.Active && Recorder.Owner == (object)entry;
+            bool recording = Recorder.Active && Recorder.Owner == entry;
 
             string text = entry.BoxedValue as string;
             GUILayout.Label(

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -7,8 +9,7 @@ namespace ControllerChords
     // mutually exclusive while controller UI (an in-game Canvas or an IMGUI panel) is interactive.
     internal static class GamepadCapture
     {
-        private static readonly System.Collections.Generic.HashSet<string> Owners =
-            new System.Collections.Generic.HashSet<string>();
+        private static readonly HashSet<string> Owners = new HashSet<string>();
         private static bool applied;
         private static int restoreNavigationFrame = -1;
         public static bool Active { get { return Owners.Count > 0; } }
@@ -40,7 +41,7 @@ namespace ControllerChords
             if (on == applied) return;
             applied = on;
             try { ZInput.VirtualKeyboardOpen = on || GUIFramework.GuiInputField.VirtualKeyboardOpen; }
-            catch (System.Exception e) { ControllerChordsPlugin.Log.LogWarning("Could not switch Valheim gamepad input: " + e.Message); }
+            catch (Exception e) { ControllerChordsPlugin.Log.LogWarning("Could not switch Valheim gamepad input: " + e.Message); }
 
             if (on)
             {

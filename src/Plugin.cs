@@ -111,19 +111,19 @@ namespace ControllerChords
             string section = "Combo " + index.ToString("00");
             bool defaultFilled = index == 1; // an example that works out of the box
 
-            var orderOne = new ConfigurationManagerAttributes { Order = 4 };
-            var orderTwo = new ConfigurationManagerAttributes { Order = 3, CustomDrawer = ConfigDrawers.ButtonsDrawer, HideDefaultButton = true };
-            var orderThree = new ConfigurationManagerAttributes { Order = 2, CustomDrawer = ConfigDrawers.ActionDrawer, HideDefaultButton = true };
-            var orderFour = new ConfigurationManagerAttributes { Order = 1 };
+            var enabledAttributes = new ConfigurationManagerAttributes { Order = 4 };
+            var buttonsAttributes = new ConfigurationManagerAttributes { Order = 3, CustomDrawer = ConfigDrawers.ButtonsDrawer, HideDefaultButton = true };
+            var actionAttributes = new ConfigurationManagerAttributes { Order = 2, CustomDrawer = ConfigDrawers.ActionDrawer, HideDefaultButton = true };
+            var modeAttributes = new ConfigurationManagerAttributes { Order = 1 };
 
             var slot = new ComboSlot
             {
                 Index = index,
-                Enabled = Config.Bind(section, "Enabled", true, new ConfigDescription("Turn this combo on or off.", null, orderOne)),
-                Buttons = Config.Bind(section, "Buttons", defaultFilled ? "LB + RB" : "", new ConfigDescription("Controller buttons, e.g. \"LB + Y\" or \"LT + RB + Up\". Hold all but the last, then press the last. Names: A B X Y LB RB LT RT View Menu LS RS Up Down Left Right.", null, orderTwo)),
-                Action = Config.Bind(section, "Presses", defaultFilled ? "mod:com.rotceh.valheimclimbingmod|General|ClimbKey" : "", new ConfigDescription("What the combo presses. \"mod:<guid>|<section>|<setting>\" follows another mod's hotkey setting; \"keys:LeftShift+E\" presses fixed keys (last one is the main key). Easiest: use Choose… or the combo editor.", null, orderThree)),
-                Mode = Config.Bind(section, "Mode", ComboMode.Hold, new ConfigDescription("Hold = key held while you hold the combo (works for most hotkeys, and for hold-to-use keys like climbing). Tap = short press. Toggle = press once to hold the key, again to let go.", null, orderFour)),
-                Attributes = new[] { orderOne, orderTwo, orderThree, orderFour },
+                Enabled = Config.Bind(section, "Enabled", true, new ConfigDescription("Turn this combo on or off.", null, enabledAttributes)),
+                Buttons = Config.Bind(section, "Buttons", defaultFilled ? "LB + RB" : "", new ConfigDescription("Controller buttons, e.g. \"LB + Y\" or \"LT + RB + Up\". Hold all but the last, then press the last. Names: A B X Y LB RB LT RT View Menu LS RS Up Down Left Right.", null, buttonsAttributes)),
+                Action = Config.Bind(section, "Presses", defaultFilled ? "mod:com.rotceh.valheimclimbingmod|General|ClimbKey" : "", new ConfigDescription("What the combo presses. \"mod:<guid>|<section>|<setting>\" follows another mod's hotkey setting; \"keys:LeftShift+E\" presses fixed keys (last one is the main key). Easiest: use Choose… or the combo editor.", null, actionAttributes)),
+                Mode = Config.Bind(section, "Mode", ComboMode.Hold, new ConfigDescription("Hold = key held while you hold the combo (works for most hotkeys, and for hold-to-use keys like climbing). Tap = short press. Toggle = press once to hold the key, again to let go.", null, modeAttributes)),
+                Attributes = new[] { enabledAttributes, buttonsAttributes, actionAttributes, modeAttributes },
             };
             slot.Reparse();
 
